@@ -23,6 +23,7 @@ namespace SonicMateMobileTest
                 // but logs no attach or detach events.
                 usbService.UsbDeviceAttached += UsbService_UsbDeviceAttached;
                 usbService.UsbDeviceDetached += UsbService_UsbDeviceDetached;
+                DependencyService.RegisterSingleton(usbService);
             }
 
             // The page is stored in MainPageInstance before it is shown so the USB handlers can

@@ -2,6 +2,7 @@
 // and connections that pass each transfer on to the peripheral on the far end of the cable.
 using Android.App;
 using Android.Content;
+using Android.OS;
 
 namespace Android.Hardware.Usb
 {
@@ -103,12 +104,12 @@ namespace Android.Hardware.Usb
             lock (devices) return permitted.Contains(device!);
         }
 
-        /// <summary>The permission dialog, answered "allow".</summary>
-        public void RequestPermission(UsbDevice? device, PendingIntent? pendingIntent)
+        /// <summary>The permission dialog, answered "allow" once the main looper has done the work before it.</summary>
+        public void RequestPermission(UsbDevice? device, PendingIntent? pendingIntent) => Looper.MainLooper.Post(_ =>
         {
             lock (devices) permitted.Add(device!);
             Android.App.Application.Context.SendBroadcast(new Intent(pendingIntent!.Intent.Action).PutExtra(ExtraDevice, device).PutExtra(ExtraPermissionGranted, true));
-        }
+        }, null);
 
         public UsbDeviceConnection? OpenDevice(UsbDevice? device) => HasPermission(device) ? new UsbDeviceConnection(device!) : null;
 

@@ -1,6 +1,8 @@
 using System.Text;
 using System.Text.RegularExpressions;
+
 using Microsoft.Maui.Controls;
+using SonicMateMobileTest.Services;
 using SonicMateMobileTest.Host;
 using Xunit;
 
@@ -101,6 +103,63 @@ namespace SonicMateMobileTest.Tests
             WaitUntil(() => Log[from..].Contains("▶️ Messung gestartet"));
             Program.Run("tap BtnStopMeasurement");
             Program.Run("unplug");
+        }
+
+        [Fact]
+        public void PluggingAndUnpluggingTheHeadIsLogged()
+        {
+            int from = Log.Length;
+            Program.Run($"plug {app.RampFile}");
+            string name = Program.Plugged!.DeviceName;
+            WaitUntil(() => Log[from..].Contains("🔌 USB-Gerät verbunden: " + name) && App.usbService!.IsUsbReady());
+            Program.Run("unplug");
+            WaitUntil(() => Log[from..].Contains("🔌 USB-Gerät entbunden: " + name));
+        }
+
+        [Fact]
+        public void UsbDataReceivedHandsOnTheStreamedBytes()
+        {
+            var received = new List<byte>();
+            EventHandler<UsbDataReceivedEventArgs> handler = (_, e) => { lock (received) received.AddRange(e.Data); };
+            App.usbService!.UsbDataReceived += handler;
+            Program.Run($"plug {app.RampFile}");
+            WaitUntil(() => { lock (received) return received.Count > 10000; });
+            App.usbService.UsbDataReceived -= handler;
+            Program.Run("unplug");
+            lock (received) AssertRampRun(received.ToArray());
+        }
+
+        [Fact]
+        public void SendDataReachesTheHead()
+        {
+            Program.Run($"plug {app.RampFile}");
+            var head = (SonicSenseHead)Program.Plugged!.Peripheral;
+            WaitUntil(() => App.usbService!.IsUsbReady());
+            App.usbService!.SendData([0x53, 0x4D, 0x0A]);
+            Program.Run("unplug");
+            Assert.Equal([0x53, 0x4D, 0x0A], head.Received);
+        }
+
+        [Fact]
+        public void ResumeRechecksTheAppsService()
+        {
+            var service = App.usbService!;
+            Android.OS.Looper.MainLooper.Send(_ => service.StopMonitoring(), null);
+            Thread.Sleep(1000);
+            Program.Run($"plug {app.RampFile}");
+            Thread.Sleep(1000);
+            Assert.False(service.IsUsbReady());
+
+            try
+            {
+                Program.Run("resume");
+                WaitUntil(service.IsUsbReady);
+            }
+            finally
+            {
+                Android.OS.Looper.MainLooper.Send(_ => service.StartMonitoring(), null);
+                Program.Run("unplug");
+            }
         }
     }
 }

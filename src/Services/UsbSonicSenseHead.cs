@@ -276,6 +276,7 @@ namespace SonicMateMobileTest.Platforms.Android.UsbSonicSenseHead
             {
                 await ReadDataLoop(_cts!.Token);
             });
+            UsbDeviceAttached?.Invoke(this, new UsbDeviceEventArgs { Device = device });
         }
 
         private async Task ReadDataLoop(CancellationToken token)
@@ -300,6 +301,7 @@ namespace SonicMateMobileTest.Platforms.Android.UsbSonicSenseHead
                 // Скопировать в локальный массив перед использованием
                 byte[] localBuffer = new byte[numBytesRead];
                 Array.Copy(readBuffer, 0, localBuffer, 0, numBytesRead);
+                UsbDataReceived?.Invoke(this, new UsbDataReceivedEventArgs { Data = localBuffer });
 
                 decodeBuffer.AddRange(localBuffer);
 
@@ -433,6 +435,7 @@ namespace SonicMateMobileTest.Platforms.Android.UsbSonicSenseHead
                     if (device.VendorId == VendorId && device.ProductId == ProductId)
                     {
                         _service.CloseDevice();
+                        _service.UsbDeviceDetached?.Invoke(_service, new UsbDeviceEventArgs { Device = device });
 
                         Task.Run(async () =>
                         {
