@@ -1,9 +1,8 @@
 using System.Text;
 using System.Text.RegularExpressions;
-
 using Microsoft.Maui.Controls;
-using SonicMateMobileTest.Services;
 using SonicMateMobileTest.Host;
+using SonicMateMobileTest.Services;
 using Xunit;
 
 namespace SonicMateMobileTest.Tests
