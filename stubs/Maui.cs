@@ -95,8 +95,8 @@ namespace Microsoft.Maui
         /// <summary>Creates the app's window and sets it going, so its page appears.</summary>
         protected virtual void OnCreate()
         {
-            var services = IPlatformApplication.Current!.Services;
-            var window = services.GetRequiredService<IApplication>().CreateWindow(new ActivationState(new MauiContext(services)));
+            var platformApplication = IPlatformApplication.Current!;
+            var window = platformApplication.Application.CreateWindow(new ActivationState(new MauiContext(platformApplication.Services)));
             window.Created();
             window.Activated();
         }
