@@ -90,6 +90,24 @@ namespace SonicMateMobileTest.Tests
         }
 
         [Fact]
+        public void MeasurementAfterThePageAppearsAgainHoldsItsSamples()
+        {
+            int from = Log.Length;
+            Program.Run($"plug {app.RampFile}");
+            WaitUntil(() => App.usbService!.IsUsbReady());
+            Thread.Sleep(1500);
+            // The page appears again while the head is open: OnAppearing starts monitoring once more.
+            Android.OS.Looper.MainLooper.Send(_ => App.usbService!.StartMonitoring(), null);
+            Program.Run("tap BtnStartMeasurement");
+            Thread.Sleep(500);
+            Program.Run("tap BtnStopMeasurement");
+            Program.Run("unplug");
+
+            string wav = Regex.Match(Log[from..], "💾 WAV-Datei gespeichert: (.*)").Groups[1].Value;
+            Assert.True(File.Exists(wav) && new FileInfo(wav).Length - 44 > 192000 * 2 / 10, "less than 0.1 s of samples");
+        }
+
+        [Fact]
         public void StartWithoutHeadTimesOutAndLeavesStartUsable()
         {
             int from = Log.Length;

@@ -49,6 +49,7 @@ namespace SonicMateMobileTest.Platforms.Android.UsbSonicSenseHead
         private UsbEndpoint? _inEndpoint;
         private UsbEndpoint? _outEndpoint;
         private CancellationTokenSource? _cts;
+        private CancellationTokenSource? _readCts;
         private BroadcastReceiver? _usbReceiver;
         private PendingIntent? _permissionIntent;
 
@@ -134,6 +135,7 @@ namespace SonicMateMobileTest.Platforms.Android.UsbSonicSenseHead
         public void StopMonitoring()
         {
             _cts?.Cancel();
+            _readCts?.Cancel();
             _usbReady = false;
             _isRecording = false;
             lock (_recordingBuffer)
@@ -267,14 +269,16 @@ namespace SonicMateMobileTest.Platforms.Android.UsbSonicSenseHead
             SetLineCoding(115200, 1, 0, 8);
 
             // Запускаем асинхронный чтение
+            CancellationToken token;
             lock (this)
             {
-                _cts?.Cancel();
-                _cts = new CancellationTokenSource();
+                _readCts?.Cancel();
+                _readCts = new CancellationTokenSource();
+                token = _readCts.Token;
             }
             Task.Run(async () =>
             {
-                await ReadDataLoop(_cts!.Token);
+                await ReadDataLoop(token);
             });
             UsbDeviceAttached?.Invoke(this, new UsbDeviceEventArgs { Device = device });
         }
@@ -389,7 +393,7 @@ namespace SonicMateMobileTest.Platforms.Android.UsbSonicSenseHead
 
         private void CloseDevice()
         {
-            _cts?.Cancel();
+            _readCts?.Cancel();
 
             _connection?.Close();
             _connection = null;
