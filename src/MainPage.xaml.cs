@@ -137,7 +137,7 @@ namespace SonicMateMobileTest
                 // Empty or spaces-only entries give empty name parts, not the fallbacks; only a
                 // null Text uses "NoName" or "NA".
                 string ableiter = EntryAbleiterName.Text?.Trim() ?? "NoName";
-                string tempIn = EntryAbleiterTemp.Text?.Trim() ?? "NA";
+                string tempIn = EntryEingangTemp.Text?.Trim() ?? "NA";
                 string tempAb = AbleiterTemp.Text?.Trim() ?? "NA";
                 string tempOut = EntryNachTemp.Text?.Trim() ?? "NA";
 

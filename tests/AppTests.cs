@@ -60,7 +60,7 @@ namespace SonicMateMobileTest.Tests
             Program.Run($"plug {app.RampFile}");
             WaitUntil(() => App.usbService!.IsUsbReady());
             Program.Run("type EntryAbleiterName K12");
-            Program.Run("type EntryAbleiterTemp 120");
+            Program.Run("type EntryEingangTemp 120");
             Program.Run("type AbleiterTemp 95");
             Program.Run("type EntryNachTemp 40");
             Program.Run("type CommentEntry Ableiter dicht");
