@@ -311,15 +311,15 @@ namespace SonicMateMobileTest.Platforms.Android.UsbSonicSenseHead
 
                 while (decodeBuffer.Count >= 2)
                 {
-                    var samples = BitConverter.ToInt16(decodeBuffer.ToArray(), 0);
+                    var sample = BitConverter.ToInt16(decodeBuffer.ToArray(), 0);
                     decodeBuffer.RemoveRange(0, 2);
 
                     if (_isRecording)
                     {
                         lock (_recordingBuffer)
                         {
-                            _recordingBuffer.WriteByte((byte)(samples & 0xFF));
-                            _recordingBuffer.WriteByte((byte)((samples >> 8) & 0xFF));
+                            _recordingBuffer.WriteByte((byte)(sample & 0xFF));
+                            _recordingBuffer.WriteByte((byte)((sample >> 8) & 0xFF));
 
                             totalSamples++;
                             guiUpdateCounter++;
