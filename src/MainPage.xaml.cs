@@ -169,7 +169,7 @@ namespace SonicMateMobileTest
         {
             // Assumes one SamplesReceived unit per sample at 192000 Hz; for example 384000 samples
             // show as 00:02.
-            double seconds = (double)SamplesReceived / 192000.0;
+            double seconds = SamplesReceived / 192000.0;
             TimeSpan ts = TimeSpan.FromSeconds(seconds);
 
             MainThread.BeginInvokeOnMainThread(() =>

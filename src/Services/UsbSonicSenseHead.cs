@@ -346,7 +346,7 @@ namespace SonicMateMobileTest.Platforms.Android.UsbSonicSenseHead
         private void SetControlLineState(bool rts, bool dtr)
         {
             int value = (rts ? 0x02 : 0x00) | (dtr ? 0x01 : 0x00);
-            int status = _connection.ControlTransfer(
+            _connection.ControlTransfer(
                 (UsbAddressing)0x21,
                 0x22,
                 value,
@@ -368,7 +368,7 @@ namespace SonicMateMobileTest.Platforms.Android.UsbSonicSenseHead
             data[5] = parity;
             data[6] = dataBits;
 
-            int status = _connection.ControlTransfer(
+            _connection.ControlTransfer(
                 (UsbAddressing)0x21,
                 0x20,
                 0,
@@ -387,7 +387,7 @@ namespace SonicMateMobileTest.Platforms.Android.UsbSonicSenseHead
         {
             if (_connection != null && _outEndpoint != null)
             {
-                int sent = _connection.BulkTransfer(_outEndpoint, data, data.Length, 1000);
+                _connection.BulkTransfer(_outEndpoint, data, data.Length, 1000);
             }
         }
 
